@@ -105,7 +105,7 @@ sealed class Academy : Form {
 		try {
 			// The SAPI voice is created lazily on the first non-empty text and reused after that.
 			// Any COM failure here is ignored, so speech simply does nothing.
-			if (voice == null && text.Length != 0 && Type.GetTypeFromProgID("SAPI.SpVoice") is Type speech) voice = Activator.CreateInstance(speech);
+			if ((object)voice == null && text.Length != 0 && Type.GetTypeFromProgID("SAPI.SpVoice") is Type speech) voice = Activator.CreateInstance(speech);
 			if (voice != null) {
 				// The rate is clamped to -5..5, so a page rate of 9 speaks at 5.
 				voice.Rate = Math.Max(-5, Math.Min(5, rate));

@@ -40,6 +40,22 @@ public sealed class SetupTests : IDisposable {
 	}
 
 	[Fact]
+	public void SetupWindowInstallsAndFinishOpensTheApp() {
+		// Return presses Install, then Finish with "Open Chess Academy" ticked; the app's window closes with Xvfb.
+		ProcessStartInfo start = new ProcessStartInfo("timeout", new[] { "120", "xvfb-run", "-a", "bash", "-c",
+			"mono \"$0\" & xdotool search --sync --name 'Chess Academy Setup' && xdotool key Return && " +
+			"for i in $(seq 100); do [ -f \"$1/ui/index.html\" ] && break; sleep 0.2; done; sleep 2; xdotool key Return && " +
+			"xdotool search --sync --name '^Chess Academy$' && sleep 2",
+			Path.Combine(App.Folder("SetupFolder"), "Chess Academy Setup.exe"), Path.Combine(home, "Programs", "Chess Academy") }) { RedirectStandardError = true, RedirectStandardOutput = true };
+		start.Environment["HOME"] = start.Environment["XDG_DATA_HOME"] = home;
+		using (Process process = Process.Start(start)) {
+			string error = process.StandardError.ReadToEnd();
+			process.WaitForExit();
+			Assert.Contains("Page loaded: https://chess-academy.example/index.html from " + Path.Combine(home, "Programs", "Chess Academy", "ui", "index.html"), error);
+		}
+	}
+
+	[Fact]
 	public void VerifyRefusesTheStandInRuntimeInstaller() {
 		Assert.Equal((1, ""), Setup("--verify"));
 	}

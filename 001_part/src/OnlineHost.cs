@@ -126,9 +126,12 @@ sealed class OnlineHost : System.IDisposable
                 // A dead child can still have stale cached links.  Revalidate
                 // both processes before returning either URL to the renderer.
                 if (Alive(existing.server) && (mode == "lan" || Alive(existing.tunnel))) return Endpoints(existing);
-                Stop(existing.tunnel);
-                Stop(existing.server);
-                relays.Remove(mode);
+                lock (relays)
+                {
+                    Stop(existing.tunnel);
+                    Stop(existing.server);
+                    relays.Remove(mode);
+                }
             }
             string lan = mode == "lan" ? LanAddress() : null;
             string node = await packages.InstallTool("node-24.22.3", NodeUrl, NodeHash);
@@ -148,7 +151,7 @@ sealed class OnlineHost : System.IDisposable
             }
             // The relay is registered before any child starts, so a Dispose during the awaits
             // below still kills whatever has been launched.
-            relays.Add(mode, relay);
+            lock (relays) relays.Add(mode, relay);
             bool started = false;
             try
             {
@@ -166,6 +169,8 @@ sealed class OnlineHost : System.IDisposable
                 if (mode == "lan") relay.invite = "http://" + lan + ":" + port;
                 else
                 {
+                    // A Dispose during the wait above must not be followed by a new child.
+                    if (disposed) throw new System.ObjectDisposedException("OnlineHost");
                     var linkReply = new TaskCompletionSource<string>();
                     relay.tunnel = Begin(cloudflared,
                         "tunnel --no-autoupdate --protocol http2 --url " + relay.local, directory, line =>
@@ -185,9 +190,9 @@ sealed class OnlineHost : System.IDisposable
             }
             finally
             {
-                // On any exception or timeout, both children are killed and the mode slot is
-                // freed, so the next Start begins from scratch.
-                if (!started)
+                // On any exception or timeout, or after a Dispose, both children are killed and the
+                // mode slot is freed, so the next Start begins from scratch.
+                lock (relays) if (!started || disposed)
                 {
                     Stop(relay.tunnel);
                     Stop(relay.server);
@@ -238,7 +243,8 @@ sealed class OnlineHost : System.IDisposable
             request.Content = new StringContent(body, Encoding.UTF8, "application/json");
             // Attach the key only for a relay this host started; the key
             // never enters renderer storage.
-            Relay relay = relays.Values.FirstOrDefault(r => r.local == url.GetLeftPart(System.UriPartial.Authority));
+            Relay relay;
+            lock (relays) relay = relays.Values.FirstOrDefault(r => r.local == url.GetLeftPart(System.UriPartial.Authority));
             if (relay != null) request.Headers.Add("X-Chess-Host", relay.key);
             using (var response = await http.SendAsync(request))
             {
@@ -250,12 +256,15 @@ sealed class OnlineHost : System.IDisposable
 
     public void Dispose()
     {
-        if (disposed) return;
-        disposed = true;
-        // This does not wait on the gate. A Start still in progress notices the disposed flag at
-        // its next check.
-        foreach (Relay relay in relays.Values) { Stop(relay.tunnel); Stop(relay.server); }
-        relays.Clear();
+        lock (relays)
+        {
+            if (disposed) return;
+            disposed = true;
+            // This does not wait on the gate, but the lock keeps a Start still in progress from
+            // changing the relays meanwhile; it notices the disposed flag at its next check.
+            foreach (Relay relay in relays.Values) { Stop(relay.tunnel); Stop(relay.server); }
+            relays.Clear();
+        }
         http.Dispose();
     }
 

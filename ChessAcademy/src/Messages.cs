@@ -1,8 +1,3 @@
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Web;
-using System.Web.Script.Serialization;
-
 /// <summary>
 /// Payload sent from the web interface to the host; one shape covers speech, web, file and engine
 /// requests, so each action reads only the fields it needs.

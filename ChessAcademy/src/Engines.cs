@@ -86,7 +86,7 @@ sealed class Engines : IDisposable
     // later requests, while the staging directory is always removed even if the download is canceled.
     private async Task InstallAssets(string area,string version,string url,string hash,System.Collections.Generic.Dictionary<string,string> files)
     {
-        string lease=Path.Combine(Root,area),installed=Path.Combine(lease,version),stage=null;
+        string folder=Path.Combine(Root,area),installed=Path.Combine(folder,version),stage=null;
         // One gate serializes every install of engines, tools and assets, so only one download
         // runs at a time. Waiting callers throw once the instance is disposed.
         await installGate.WaitAsync(lifetime.Token);
@@ -94,7 +94,7 @@ sealed class Engines : IDisposable
             // This check runs inside the gate, so a caller that waited behind an identical install
             // returns without downloading again.
             if(Directory.Exists(installed))return;
-            Directory.CreateDirectory(lease);stage=Path.Combine(lease,Guid.NewGuid().ToString("N"));Directory.CreateDirectory(stage);
+            Directory.CreateDirectory(folder);stage=Path.Combine(folder,Guid.NewGuid().ToString("N"));Directory.CreateDirectory(stage);
             string archive=Path.Combine(stage,"pack.zip");
             await Download(url,archive);
             await Task.Run(()=>{
@@ -140,19 +140,19 @@ sealed class Engines : IDisposable
             await Download(release.Url,archive);
             await Task.Run(()=>{
                 Verify(archive,release.Hash);
-                string temp=archive;
+                string executable=archive;
                 if(release.Entry!=null){
-                    temp=Path.Combine(stage,"engine.exe");
+                    executable=Path.Combine(stage,"engine.exe");
                     using(var package=ZipFile.OpenRead(archive)){
                         var entry=package.GetEntry(release.Entry);if(entry==null)throw new IOException("The expected Stockfish executable was missing.");
-                        entry.ExtractToFile(temp);
+                        entry.ExtractToFile(executable);
                     }
                 }
                 lifetime.Token.ThrowIfCancellationRequested();
                 // The executable is moved out of staging only after verification and extraction
                 // have succeeded, so a failed or partial download never becomes the installed
                 // engine.
-                if(!File.Exists(exe))File.Move(temp,exe);
+                if(!File.Exists(exe))File.Move(executable,exe);
             },lifetime.Token);
             return exe;
         }finally{
@@ -163,11 +163,11 @@ sealed class Engines : IDisposable
     // Installs an independently pinned application. Staging and checksum verification reuse the
     // same boundaries as the engines above.
     public async Task<string> InstallTool(string name,string url,string hash){
-        string lease=Path.Combine(Root,"Online"),exe=Path.Combine(lease,name+".exe"),stage=null;
+        string folder=Path.Combine(Root,"Online"),exe=Path.Combine(folder,name+".exe"),stage=null;
         await installGate.WaitAsync(lifetime.Token);
         try{
             if(File.Exists(exe))return exe;
-            Directory.CreateDirectory(lease);stage=Path.Combine(lease,Guid.NewGuid().ToString("N")+".download");
+            Directory.CreateDirectory(folder);stage=Path.Combine(folder,Guid.NewGuid().ToString("N")+".download");
             await Download(url,stage);
             // The checksum is verified before the rename, so an unverified file never sits under
             // the tool's final name.
@@ -207,8 +207,7 @@ sealed class Engines : IDisposable
             cancellation.ThrowIfCancellationRequested();
             using(var process=new Process())
             {
-                var info=new ProcessStartInfo(exe){WorkingDirectory=Path.GetDirectoryName(exe),UseShellExecute=false,CreateNoWindow=true,RedirectStandardInput=true,RedirectStandardOutput=true,RedirectStandardError=true};
-                process.StartInfo=info;
+                process.StartInfo=new ProcessStartInfo(exe){WorkingDirectory=Path.GetDirectoryName(exe),UseShellExecute=false,CreateNoWindow=true,RedirectStandardInput=true,RedirectStandardOutput=true,RedirectStandardError=true};
                 // Standard error is redirected and drained asynchronously so an engine that writes
                 // a lot of diagnostics cannot stall on a full pipe. Its content is discarded.
                 process.ErrorDataReceived+=delegate(object s,DataReceivedEventArgs e){};
@@ -224,8 +223,7 @@ sealed class Engines : IDisposable
                         // and handshake. A 2000 ms search is killed at 12000 ms if bestmove has
                         // not arrived, and the blocked read then ends with null.
                         timeout.CancelAfter(ms+10000);
-                        var token=timeout.Token;
-                        using(token.Register(()=>{Stop(process);}))
+                        using(timeout.Token.Register(()=>{Stop(process);}))
                         {
                             var stream=process.StandardInput;
                             stream.AutoFlush=true;

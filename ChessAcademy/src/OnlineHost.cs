@@ -248,8 +248,7 @@ sealed class OnlineHost : System.IDisposable
             if (relay != null) request.Headers.Add("X-Chess-Host", relay.key);
             using (var response = await http.SendAsync(request))
             {
-                System.Net.HttpStatusCode status = response.StatusCode;
-                return new { status = (int)status, body = await response.Content.ReadAsStringAsync() };
+                return new { status = (int)response.StatusCode, body = await response.Content.ReadAsStringAsync() };
             }
         }
     }
